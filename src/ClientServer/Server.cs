@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using AlreTraCommon;
-using AlreTraUtils;
+using KLicenCommon;
+using KLicenUtils;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Diagnostics;
@@ -287,7 +287,7 @@ namespace ClientServer
 			var receiveMessage = MessageConverter.ToLocal(data.ToArray(), this._serializationMap);
 			if (!receiveMessage.IsSuccessed)
 			{
-				return new Result<object>(false, receiveMessage.ErrorMessage);
+				return new Result<object>(false, receiveMessage.ErrorMessage) { Tag = receiveMessage.Tag };
 			}
 			return new Result<object>(true, receiveMessage.Value, receiveMessage.Tag);
 		}

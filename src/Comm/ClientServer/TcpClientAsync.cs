@@ -113,7 +113,7 @@ namespace ClientServer
             {
                 return Task<int>.Factory.FromAsync(
                     _socket.BeginSend(buffer, offset, length, SocketFlags.None, null, null),
-                    _socket.EndSend);
+                    (iar) => { try { return _socket.EndSend(iar); } catch (Exception) { return 0; } });
             }catch
             {
                 return Task<int>.Factory.StartNew(() => { return 0; });

@@ -1,0 +1,10 @@
+namespace Example
+{
+	/// <summary>
+	/// 文本消息
+	/// </summary>
+	public class TextMessage
+	{
+		public string Text { get; set; }
+	}
+}

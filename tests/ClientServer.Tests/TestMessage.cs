@@ -1,0 +1,7 @@
+namespace ClientServer.Tests
+{
+	public class TestMessage
+	{
+		public string Text { get; set; }
+	}
+}
