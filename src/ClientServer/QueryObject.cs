@@ -18,12 +18,6 @@ namespace ClientServer
 		/// </summary>
 		public async Task<Result<object>> Query(Server server, bool autoResendWhileDisconnect = false)
 		{
-			var sendResult = await server.SendMessage(_request, autoResendWhileDisconnect);
-			if (!sendResult.IsSuccessed)
-			{
-				return new Result<object>(false, sendResult.ErrorMessage);
-			}
-
 			var tcs = new TaskCompletionSource<Result<object>>();
 			Action<Result<object>> hander = null;
 			hander = new Action<Result<object>>((responseResult) =>
@@ -35,7 +29,14 @@ namespace ClientServer
 				}
 			});
 
+			//先注册消息处理器再发送, 回复可能先于发送返回到达
 			server.MessageArrived += hander;
+			var sendResult = await server.SendMessage(_request, autoResendWhileDisconnect);
+			if (!sendResult.IsSuccessed)
+			{
+				server.MessageArrived -= hander;
+				return new Result<object>(false, sendResult.ErrorMessage);
+			}
 
 			var result = await tcs.Task;
 			return result;

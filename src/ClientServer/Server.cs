@@ -126,7 +126,15 @@ namespace ClientServer
 		/// <param name="state"></param>
 		private async void sendWorker(object state)
 		{
-			_isSending = true;
+			lock (this._autoResendCommandList)
+			{
+				//已有发送线程时由它发送
+				if (_isSending)
+				{
+					return;
+				}
+				_isSending = true;
+			}
 			List<SendCommand> commandList;
 			lock (this._autoResendCommandList)
 			{
@@ -177,7 +185,19 @@ namespace ClientServer
 
 				await Util.Delay(2000);
 			}
-			_isSending = false;
+			lock (this._autoResendCommandList)
+			{
+				lock (this._tempCommandDic)
+				{
+					_isSending = false;
+					//结束前加入的待发送消息由新的发送线程发送
+					if (!Connected || !this._autoResendCommandList.Any(c => c.NeedSend) && !this._tempCommandDic.Values.Any(c => c.NeedSend))
+					{
+						return;
+					}
+				}
+			}
+			ThreadPool.QueueUserWorkItem(sendWorker);
 		}
 
 		/// <summary>
@@ -213,17 +233,12 @@ namespace ClientServer
 		/// <returns></returns>
 		private async Task<Result<object>> sendSingelMessageAwaitResult(object message)
 		{
-			var result = await this.sendSingelMessageAsync(message);
-			if (!result.IsSuccessed)
-			{
-				return new Result<object>(false, result.ErrorMessage);
-			}
 			var tcs = new TaskCompletionSource<Result<object>>();
 			Action<Result<object>> hander = null;
 			hander = responseResult =>
 			{
-
-				if (responseResult.Tag == message.GetHashCode())
+				//回复到达或连接断开(接收失败)时结束等待
+				if (responseResult.Tag == message.GetHashCode() || !responseResult.IsSuccessed && !this.Connected)
 				{
 					tcs.SetResult(responseResult);
 
@@ -231,7 +246,14 @@ namespace ClientServer
 					this.MessageArrived -= hander;
 				}
 			};
+			//先注册消息处理器再发送, 回复可能先于发送返回到达
 			this.MessageArrived += hander;
+			var result = await this.sendSingelMessageAsync(message);
+			if (!result.IsSuccessed)
+			{
+				this.MessageArrived -= hander;
+				return new Result<object>(false, result.ErrorMessage);
+			}
 			return await tcs.Task;
 		}
 

@@ -53,14 +53,6 @@ namespace ClientServer.Tests
 			return frame;
 		}
 
-		/// <summary>
-		/// 像控制台调用方那样查询: 不带xunit的SynchronizationContext
-		/// </summary>
-		private static Task<Result<object>> Query(Server server, object request)
-		{
-			return Task.Run(() => new QueryObject(request).Query(server));
-		}
-
 		[Fact]
 		public async Task Run_Connects_OrReturnsFalseWhenNothingListens()
 		{
@@ -86,12 +78,30 @@ namespace ClientServer.Tests
 		}
 
 		[Fact]
+		public async Task SendMessage_WhileAnotherIsRetried_IsSentToo()
+		{
+			var listener = Listen();
+			var server = NewServer(listener);
+			Assert.True(await server.Run());
+			var peer = await listener.AcceptSocketAsync().WaitAsync(Timeout);
+			var message = new TestMessage { Text = "again" };
+
+			//映射里没有的消息发送失败, 每2秒重发
+			await server.SendMessage(new object());
+			await Task.Delay(500);
+			await server.SendMessage(message, true);
+
+			Assert.Equal(message.GetHashCode(), Codec.DecodeInt32(await ReadFrame(peer), 4));
+			server.Dispose();
+		}
+
+		[Fact]
 		public async Task Query_ReturnsTheReplyWithItsSessionId()
 		{
 			var server = new Server("127.0.0.1", EchoPort, new TestMap());
 			var request = new TestMessage { Text = "hello" };
 
-			var reply = await Query(server, request).WaitAsync(Timeout);
+			var reply = await new QueryObject(request).Query(server).WaitAsync(Timeout);
 
 			Assert.True(reply.IsSuccessed);
 			Assert.Equal(request.GetHashCode(), reply.Tag);
@@ -104,7 +114,7 @@ namespace ClientServer.Tests
 		{
 			var listener = Listen();
 			var server = NewServer(listener);
-			var query = Query(server, new TestMessage { Text = "hello" });
+			var query = new QueryObject(new TestMessage { Text = "hello" }).Query(server);
 			var peer = await listener.AcceptSocketAsync().WaitAsync(Timeout);
 
 			await peer.SendAsync(MessageConverterTests.WithErrorCode(await ReadFrame(peer), 7));
@@ -121,7 +131,7 @@ namespace ClientServer.Tests
 			var listener = Listen();
 			var server = NewServer(listener);
 			var text = new string('x', 5000);
-			var query = Query(server, new TestMessage { Text = text });
+			var query = new QueryObject(new TestMessage { Text = text }).Query(server);
 			var peer = await listener.AcceptSocketAsync().WaitAsync(Timeout);
 
 			var frame = await ReadFrame(peer);
@@ -150,8 +160,10 @@ namespace ClientServer.Tests
 			Assert.False(server.Connected);
 		}
 
-		[Fact]
-		public async Task Reconnect_ToThePeerBack_SendsTheAutoResendMessageAgain()
+		[Theory]
+		[InlineData(true)]
+		[InlineData(false)]
+		public async Task Reconnect_ToThePeerBack_SendsTheAutoResendMessageAgain(bool replied)
 		{
 			var listener = Listen();
 			var port = ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -163,7 +175,10 @@ namespace ClientServer.Tests
 
 			await server.SendMessage(new TestMessage { Text = "again" }, true);
 			var frame = await ReadFrame(peer);
-			await peer.SendAsync(frame);
+			if (replied)
+			{
+				await peer.SendAsync(frame);
+			}
 			peer.Close();
 			listener.Stop();
 			await disconnected.Task.WaitAsync(Timeout);
