@@ -26,7 +26,7 @@ namespace ClientServer
 	/// </summary>
 	class MessageConverter
 	{
-		static int TotallLengthSize = 4;
+		static int TotalLengthSize = 4;
 		static int SessionIdSize = 4;
 		static int ErrorCodeSize = 4;
 		static int CompressFlagSize = 4;
@@ -59,7 +59,7 @@ namespace ClientServer
 				messageBuffer = QuickLZ.compress(messageBuffer, 1);
 			}
 
-			var totalLengthBuffer = Codec.EncodeInt32(MessageConverter.TotallLengthSize + MessageConverter.SessionIdSize + MessageConverter.ErrorCodeSize + MessageConverter.CompressFlagSize + messageBuffer.Length + MessageConverter.CheckSumSize);
+			var totalLengthBuffer = Codec.EncodeInt32(MessageConverter.TotalLengthSize + MessageConverter.SessionIdSize + MessageConverter.ErrorCodeSize + MessageConverter.CompressFlagSize + messageBuffer.Length + MessageConverter.CheckSumSize);
 			List<byte> protocolBuffer = new List<byte>();
 			protocolBuffer.AddRange(totalLengthBuffer);
 			protocolBuffer.AddRange(Codec.EncodeInt32(message.GetHashCode()));
@@ -79,7 +79,7 @@ namespace ClientServer
 		/// </summary>
 		internal static Result<object> ToLocal(byte[] dataBuffer, ISerializationMap serializationMap)
 		{
-			var minimumLength = MessageConverter.TotallLengthSize + MessageConverter.SessionIdSize + MessageConverter.ErrorCodeSize + MessageConverter.CompressFlagSize + MessageConverter.CheckSumSize;
+			var minimumLength = MessageConverter.TotalLengthSize + MessageConverter.SessionIdSize + MessageConverter.ErrorCodeSize + MessageConverter.CompressFlagSize + MessageConverter.CheckSumSize;
 			if (dataBuffer == null || dataBuffer.Length < minimumLength)
 			{
 				return new Result<object>(false, "消息长度不足");
@@ -92,7 +92,7 @@ namespace ClientServer
 				return new Result<object>(false, "验证校验和失败");
 			}
 
-			var offset = MessageConverter.TotallLengthSize;
+			var offset = MessageConverter.TotalLengthSize;
 			var sessionId = Codec.DecodeInt32(dataBuffer, offset);
 			offset += MessageConverter.SessionIdSize;
 
@@ -102,7 +102,7 @@ namespace ClientServer
 			var compressFlag = Codec.DecodeInt32(dataBuffer, offset);
 			offset += MessageConverter.CompressFlagSize;
 
-			byte[] messageBuffer = new byte[dataBuffer.Length - MessageConverter.TotallLengthSize - MessageConverter.SessionIdSize - MessageConverter.ErrorCodeSize - MessageConverter.CompressFlagSize - MessageConverter.CheckSumSize];
+			byte[] messageBuffer = new byte[dataBuffer.Length - MessageConverter.TotalLengthSize - MessageConverter.SessionIdSize - MessageConverter.ErrorCodeSize - MessageConverter.CompressFlagSize - MessageConverter.CheckSumSize];
 			System.Buffer.BlockCopy(dataBuffer, offset, messageBuffer, 0, messageBuffer.Length);
 
 			if (compressFlag != 0)

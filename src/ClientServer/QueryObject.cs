@@ -19,22 +19,22 @@ namespace ClientServer
 		public async Task<Result<object>> Query(Server server, bool autoResendWhileDisconnect = false)
 		{
 			var tcs = new TaskCompletionSource<Result<object>>();
-			Action<Result<object>> hander = null;
-			hander = new Action<Result<object>>((responseResult) =>
+			Action<Result<object>> handler = null;
+			handler = new Action<Result<object>>((responseResult) =>
 			{
 				if (responseResult.Tag == _request.GetHashCode())
 				{
 					tcs.SetResult(responseResult);
-					server.MessageArrived -= hander;
+					server.MessageArrived -= handler;
 				}
 			});
 
 			//先注册消息处理器再发送, 回复可能先于发送返回到达
-			server.MessageArrived += hander;
+			server.MessageArrived += handler;
 			var sendResult = await server.SendMessage(_request, autoResendWhileDisconnect);
 			if (!sendResult.IsSuccessed)
 			{
-				server.MessageArrived -= hander;
+				server.MessageArrived -= handler;
 				return new Result<object>(false, sendResult.ErrorMessage);
 			}
 

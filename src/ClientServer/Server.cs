@@ -11,8 +11,8 @@ namespace ClientServer
 {
 	public class Server : IDisposable
 	{
-		public event Action<bool, Server> ConnectionChanged = (param0, param1) => { };
-		public event Action<Result<object>> MessageArrived = (param0) => { };
+		public event Action<bool, Server> ConnectionChanged = (isConnected, server) => { };
+		public event Action<Result<object>> MessageArrived = (result) => { };
 
 		private TcpClientAsync _tcpClient;
 		private string _host;
@@ -144,7 +144,7 @@ namespace ClientServer
 			{
 				foreach (var command in commandList)
 				{
-					var result = await sendSingelMessageAwaitResult(command.Message);
+					var result = await sendSingleMessageAwaitResult(command.Message);
 					command.NeedSend = !result.IsSuccessed;
 					command.Times += 1;
 				}
@@ -170,7 +170,7 @@ namespace ClientServer
 			{
 				foreach (var command in tempCommandList)
 				{
-					var result = await sendSingelMessageAsync(command.Message);
+					var result = await sendSingleMessageAsync(command.Message);
 					command.Times += 1;
 					command.NeedSend = !result.IsSuccessed && command.Times < 3;
 				}
@@ -206,20 +206,20 @@ namespace ClientServer
 		/// </summary>
 		/// <param name="message"></param>
 		/// <returns></returns>
-		private async Task<Result> sendSingelMessageAsync(object message)
+		private async Task<Result> sendSingleMessageAsync(object message)
 		{
 			if (!Connected)
 			{
 				return new Result(false, string.Format("无法连接到服务器{0}:{1}", _host, _port));
 			}
 
-			var converResult = MessageConverter.ToNetWork(message, _serializationMap);
-			if (!converResult.IsSuccessed)
+			var convertResult = MessageConverter.ToNetWork(message, _serializationMap);
+			if (!convertResult.IsSuccessed)
 			{
-				return new Result(false, converResult.ErrorMessage);
+				return new Result(false, convertResult.ErrorMessage);
 			}
 
-			var writeResult = await _tcpClient.WriteAsync(converResult.Value);
+			var writeResult = await _tcpClient.WriteAsync(convertResult.Value);
 
 			Logger.Info(string.Format(" 发送:{0}{1}", _serializationMap.GetMessageNameByMessageType(message.GetType()), writeResult.IsSuccessed ? "成功" : "失败: " + writeResult.ErrorMessage));
 			return new Result(writeResult.IsSuccessed, writeResult.ErrorMessage);
@@ -231,11 +231,11 @@ namespace ClientServer
 		/// </summary>
 		/// <param name="message"></param>
 		/// <returns></returns>
-		private async Task<Result<object>> sendSingelMessageAwaitResult(object message)
+		private async Task<Result<object>> sendSingleMessageAwaitResult(object message)
 		{
 			var tcs = new TaskCompletionSource<Result<object>>();
-			Action<Result<object>> hander = null;
-			hander = responseResult =>
+			Action<Result<object>> handler = null;
+			handler = responseResult =>
 			{
 				//回复到达或连接断开(接收失败)时结束等待
 				if (responseResult.Tag == message.GetHashCode() || !responseResult.IsSuccessed && !this.Connected)
@@ -243,15 +243,15 @@ namespace ClientServer
 					tcs.SetResult(responseResult);
 
 					//移除消息处理器
-					this.MessageArrived -= hander;
+					this.MessageArrived -= handler;
 				}
 			};
 			//先注册消息处理器再发送, 回复可能先于发送返回到达
-			this.MessageArrived += hander;
-			var result = await this.sendSingelMessageAsync(message);
+			this.MessageArrived += handler;
+			var result = await this.sendSingleMessageAsync(message);
 			if (!result.IsSuccessed)
 			{
-				this.MessageArrived -= hander;
+				this.MessageArrived -= handler;
 				return new Result<object>(false, result.ErrorMessage);
 			}
 			return await tcs.Task;
