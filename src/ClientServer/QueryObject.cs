@@ -20,14 +20,14 @@ namespace ClientServer
 		{
 			var tcs = new TaskCompletionSource<Result<object>>();
 			Action<Result<object>> handler = null;
-			handler = new Action<Result<object>>((responseResult) =>
+			handler = responseResult =>
 			{
 				if (responseResult.Tag == _request.GetHashCode())
 				{
 					tcs.SetResult(responseResult);
 					server.MessageArrived -= handler;
 				}
-			});
+			};
 
 			//先注册消息处理器再发送, 回复可能先于发送返回到达
 			server.MessageArrived += handler;
@@ -38,8 +38,7 @@ namespace ClientServer
 				return new Result<object>(false, sendResult.ErrorMessage);
 			}
 
-			var result = await tcs.Task;
-			return result;
+			return await tcs.Task;
 		}
 	}
 }
