@@ -57,7 +57,7 @@ namespace ClientServer
                 ,crtLength);
         }
 
-        //异步调用BeginReceive接受所谓的数据，表面上可以像同步模式那样直接请求指定长度的所谓的数据。事实上。
+        //异步调用BeginReceive接收数据，表面上可以像同步模式那样直接请求指定长度的数据。事实上，
         //返回的数据长度可能会小于请求数据长度
         private Task<int> receiveAsync(byte[] buffer,int offset,int length)
         {

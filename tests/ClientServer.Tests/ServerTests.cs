@@ -8,7 +8,7 @@ using Xunit;
 namespace ClientServer.Tests
 {
 	/// <summary>
-	/// 每个任务一个测试: 对端是替身服务器EchoServer, 或者测试自己的监听(断开、错误码、重连)
+	/// Server的测试: 对端是替身服务器EchoServer, 或者测试自己的监听(断开、错误码、重连)
 	/// </summary>
 	public class ServerTests
 	{
